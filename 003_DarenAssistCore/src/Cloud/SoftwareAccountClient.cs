@@ -128,7 +128,7 @@ public sealed class SoftwareAccountClient : IDisposable
     {
         http = new(transport)
         {
-            BaseAddress = new Uri("https://www.veltavel.example/"),
+            BaseAddress = new Uri(Environment.GetEnvironmentVariable("VELTAVEL_BASE_URL") is { Length: > 0 } u ? u : "https://www.veltavel.example/"),
             Timeout = TimeSpan.FromSeconds(30),
             MaxResponseContentBufferSize = 1024 * 1024
         };
@@ -319,6 +319,14 @@ public sealed class SoftwareAccountClient : IDisposable
             if (remaining.Count != 0) throw LookupError();
         }
         return known;
+    }
+
+    public async Task<bool> ReportFirstRunAsync(SoftwareAccountSession session, string clientVersion,
+        string machineHash, CancellationToken ct)
+    {
+        using var document = await SendAsync(HttpMethod.Post, AppPath + "/first-run", session,
+            new { clientVersion, machineHash }, ct).ConfigureAwait(false);
+        return TryBoolean(document.RootElement, "accepted", out var accepted) && accepted;
     }
 
     private async Task<JsonDocument> SendAsync(HttpMethod method, string path,
