@@ -154,7 +154,7 @@ internal sealed class SoftwareAccountDialog : Form
         close.Click += (_, _) => Close();
         CancelButton = close;
         body.Resize += (_, _) => PlaceControls();
-        DpiChanged += (_, _) => { FitWindow(false); PlaceControls(); };
+        this.DpiChanged += (_, _) => { FitWindow(false); PlaceControls(); };
         // The window is fitted again after it is shown, because only then can the monitor be taken
         // from the window. Before the handle exists, the monitor under the cursor is used.
         Shown += (_, _) =>
@@ -211,7 +211,7 @@ internal sealed class SoftwareAccountDialog : Form
     /// Converts 96-DPI logical pixels to device pixels, rounding half up. At 120 DPI, Px(350) =
     /// (42000 + 48) / 96 = 438, where the exact value is 437.5.
     /// </summary>
-    private int Px(int value) => (value * DeviceDpi + 48) / 96;
+    private int Px(int value) => (value * this.DeviceDpi + 48) / 96;
 
     protected override bool ProcessDialogKey(Keys keyData)
     {
@@ -734,7 +734,7 @@ internal sealed class SoftwareAccountDialog : Form
             {
                 return;
             }
-            var scale = DeviceDpi / 96f;
+            var scale = this.DeviceDpi / 96f;
             var thickness = (ContainsFocus ? 2f : 1f) * scale;
             // The pen is centred on the path, so the path is inset by half the stroke to keep the
             // line inside the bounds.
