@@ -2,7 +2,7 @@ namespace DarenAssist.Core.Export;
 
 public enum TalentExportScope
 {
-    All = 0,
-    Filtered = 1,
-    Selected = 2,
+    AllResults = 0,
+    CurrentFilter = 1,
+    SelectedRows = 2,
 }
