@@ -15,7 +15,7 @@ internal static class Ui
     /// <summary>96-DPI logical pixels to device pixels, rounding half up.</summary>
     internal static int Px(int value) => (value * Compat.SystemDpi + 48) / 96;
 
-    internal static Label Hint(string text) => new() { Text = text, AutoSize = true, ForeColor = Muted, MaximumSize = new Size(Px(720), 0), Margin = new Padding(0, Px(4), 0, Px(4)) };
+    internal static Label Hint(string text) => new() { Text = text, AutoSize = true, ForeColor = Muted, MaximumSize = new Size(Px(720), 0) };
 
     internal static Label SectionLabel(string text) => new() { Text = text, AutoSize = true, ForeColor = Ink, Font = new Font(FontName, 11, FontStyle.Bold), Margin = new Padding(0, Px(8), 0, Px(4)) };
 
