@@ -19,43 +19,24 @@ public class AppStartTests
         Environment.SetEnvironmentVariable("VELTAVEL_BASE_URL", $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/");
         listener.Stop();
         string? seen = null;
-        Exception? failure = null;
-        // Windows Forms needs an STA thread; the test host's is not one.
-        var ui = new Thread(() =>
+        UiThread.Run(async () =>
         {
-            try
-            {
-                using var form = new MainForm();
-                var submitted = false;
-                var timer = new System.Windows.Forms.Timer { Interval = 100 };
-                timer.Tick += (_, _) =>
-                {
-                    if (Application.OpenForms.OfType<SoftwareAccountDialog>().FirstOrDefault() is not { Visible: true } dialog) return;
-                    Control Find(string name) => dialog.Controls.Find(name, true).Single();
-                    if (!submitted)
-                    {
-                        submitted = true;
-                        Find("accountInput").Text = "13800000000";
-                        Find("passwordInput").Text = "abc123";
-                        ((Button)Find("submitButton")).PerformClick();
-                    }
-                    else if (Find("submitButton").Enabled)
-                    {
-                        timer.Stop();
-                        seen = $"{form.Controls.OfType<TabControl>().Single().Visible} {form.Controls.Find("accountGate", true).Single().Visible} "
-                            + $"{form.Controls.Find("licenseStatus", true).Single().Text} {form.HasAccountAccess} {Find("statusMessage").Text}";
-                        dialog.Close();
-                    }
-                };
-                timer.Start();
-                Application.Run(form);
-            }
-            catch (Exception ex) { failure = ex; }
+            var form = new MainForm();
+            // Shown opens the account dialog modally, so the window is shown from a later message.
+            SynchronizationContext.Current!.Post(_ => form.Show(), null);
+            SoftwareAccountDialog? dialog;
+            while ((dialog = Application.OpenForms.OfType<SoftwareAccountDialog>().FirstOrDefault(d => d.Visible)) is null) await Task.Delay(100);
+            Control Find(string name) => dialog.Controls.Find(name, true).Single();
+            Find("accountInput").Text = "13800000000";
+            Find("passwordInput").Text = "abc123";
+            ((Button)Find("submitButton")).PerformClick();
+            do await Task.Delay(100); while (!Find("submitButton").Enabled);
+            seen = $"{form.Controls.OfType<TabControl>().Single().Visible} {form.Controls.Find("accountGate", true).Single().Visible} "
+                + $"{form.Controls.Find("licenseStatus", true).Single().Text} {form.HasAccountAccess} {Find("statusMessage").Text}";
+            // Closing the first-start dialog without a usage right closes the program's window too.
+            dialog.Close();
+            while (!form.IsDisposed) await Task.Delay(100);
         });
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.Start();
-        Assert.True(ui.Join(TimeSpan.FromSeconds(60)), "the window did not close");
-        Assert.Null(failure);
         Assert.Equal("False True 未登录 False 暂时无法核对账号与软件使用权，请检查网络后重试。", seen);
     }
 
