@@ -1,6 +1,8 @@
 using System.Text.Json;
 using ElnoTix.UploadContracts;
+using DarenAssist.Core.Data;
 using Microsoft.Data.Sqlite;
+using static DarenAssist.Core.Data.AppDatabase;
 
 namespace DarenAssist.Core.Cloud;
 
@@ -11,12 +13,12 @@ namespace DarenAssist.Core.Cloud;
 public sealed class UploadOutbox
 {
     private const int Pending = 0, Acknowledged = 1, Quarantined = 2;
-    private readonly string connectionString;
+    private readonly AppDatabase database;
 
     public UploadOutbox(string databasePath)
     {
-        connectionString = new SqliteConnectionStringBuilder { DataSource = databasePath }.ToString();
-        using var connection = Open();
+        database = new AppDatabase(databasePath);
+        using var connection = database.Open();
         CreateTables(connection, null);
     }
 
@@ -34,7 +36,7 @@ public sealed class UploadOutbox
 
     public void SealSoftwareBatches(string owner)
     {
-        using var connection = Open();
+        using var connection = database.Open();
         using var transaction = connection.BeginTransaction();
         var queued = new List<(long Seq, string? Version, string Item)>();
         using (var command = Command(connection, transaction,
@@ -59,7 +61,7 @@ public sealed class UploadOutbox
     /// <summary>The oldest sealed batch not yet acknowledged; an unreadable one is set aside.</summary>
     public (string id, UploadBatch batch)? Next(string owner)
     {
-        using var connection = Open();
+        using var connection = database.Open();
         while (true)
         {
             string id, payload;
@@ -83,7 +85,7 @@ public sealed class UploadOutbox
 
     public void Acknowledge(string owner, string id)
     {
-        using var connection = Open();
+        using var connection = database.Open();
         SetState(connection, owner, id, Acknowledged);
     }
 
@@ -93,7 +95,7 @@ public sealed class UploadOutbox
 
     private int Scalar(string owner, string aggregate, int state)
     {
-        using var connection = Open();
+        using var connection = database.Open();
         using var command = Command(connection, null,
             $"SELECT {aggregate} FROM upload_batches WHERE owner = $owner AND state = $state", ("$owner", owner), ("$state", state));
         return Convert.ToInt32(command.ExecuteScalar());
@@ -103,33 +105,9 @@ public sealed class UploadOutbox
         Execute(connection, null, "UPDATE upload_batches SET state = $state, payload = CASE WHEN $state = 1 THEN NULL ELSE payload END " +
             "WHERE owner = $owner AND id = $id AND state = 0", ("$state", state), ("$owner", owner), ("$id", id));
 
-    private SqliteConnection Open()
-    {
-        var connection = new SqliteConnection(connectionString);
-        connection.Open();
-        return connection;
-    }
-
     private static void CreateTables(SqliteConnection connection, SqliteTransaction? transaction) =>
         Execute(connection, transaction,
             "CREATE TABLE IF NOT EXISTS upload_queue(seq INTEGER PRIMARY KEY AUTOINCREMENT, owner TEXT NOT NULL, client_version TEXT, item TEXT NOT NULL);" +
             "CREATE TABLE IF NOT EXISTS upload_batches(seq INTEGER PRIMARY KEY AUTOINCREMENT, id TEXT NOT NULL UNIQUE, owner TEXT NOT NULL, " +
             "payload TEXT, items INTEGER NOT NULL, state INTEGER NOT NULL)");
-
-    private static SqliteCommand Command(SqliteConnection connection, SqliteTransaction? transaction, string sql,
-        params (string Name, object? Value)[] parameters)
-    {
-        var command = connection.CreateCommand();
-        command.Transaction = transaction;
-        command.CommandText = sql;
-        foreach (var (name, value) in parameters) command.Parameters.AddWithValue(name, value ?? DBNull.Value);
-        return command;
-    }
-
-    private static void Execute(SqliteConnection connection, SqliteTransaction? transaction, string sql,
-        params (string Name, object? Value)[] parameters)
-    {
-        using var command = Command(connection, transaction, sql, parameters);
-        command.ExecuteNonQuery();
-    }
 }
