@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Linq;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using DarenAssist.Core.Collection;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
@@ -1064,6 +1065,7 @@ public sealed class CollectPanel : UserControl
         public string? Body { get; set; }
         public string? ContentType { get; set; }
         public string Scope { get; set; } = "";
+        [JsonPropertyName("ts")]
         public string? Timestamp { get; set; }
     }
 
