@@ -160,7 +160,7 @@ public sealed class ImportListForm : Form
                 手机号 = t.Phone,
                 带货销售额 = t.SalesVolume,
                 粉丝数 = t.FollowersText ?? t.Followers?.ToString(),
-                来源 = t.CollectedAt?.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss") ?? ""
+                采集时间 = t.CollectedAt?.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss") ?? ""
             }).ToList();
             _summary.Text = $"2  核对预览   ·   共 {_preview.TotalRows} 行   ·   可导入 {_preview.Talents.Count} 位   ·   跳过 {_preview.Skipped.Count} 行（无联系方式 {_preview.NoContactCount} / 文件内重复 {_preview.DuplicateCount}）";
             var lines = _preview.Warnings.Concat(_preview.Skipped.Select(s => $"第 {s.LineNumber} 行：{s.Reason}"));
