@@ -28,5 +28,5 @@ echo "stand-ins running; logs (captcha codes too) in $logs" >&2
 export VELTAVEL_BASE_URL=http://127.0.0.1:5077/
 export WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS='--host-resolver-rules=MAP ark.xiaohongshu.com 127.0.0.1:8443 --ignore-certificate-errors'
 export MONO_IOMAP=all
-app=(mono 002_DarenAssistApp/bin/Debug/net462/ElnoTixAssistant.exe "$@")
+app=(mono DarenAssist.App/bin/Debug/net462/ElnoTixAssistant.exe "$@")
 if [ -z "${DISPLAY:-}" ]; then xvfb-run -a "${app[@]}"; else "${app[@]}"; fi
