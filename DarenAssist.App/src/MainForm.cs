@@ -364,7 +364,7 @@ public sealed partial class MainForm : Form
                 var gap = Ui.Px(18);
                 var verticalPadding = Ui.Px(10);
                 // The usable width never drops below Ui.Px(100).
-                var availableWidth = Math.Max(Ui.Px(MaximumBuyerPages), header.ClientSize.Width - sidePadding * 2);
+                var availableWidth = Math.Max(Ui.Px(100), header.ClientSize.Width - sidePadding * 2);
                 brand.MaximumSize = new Size(availableWidth, 0);
                 var brandSize = brand.GetPreferredSize(new Size(availableWidth, 0));
                 actions.WrapContents = false;
@@ -564,7 +564,7 @@ public sealed partial class MainForm : Form
         Column(_talentGrid, "DarenId", "平台 ID", 110);
         Column(_talentGrid, "Wechat", "微信号", 110);
         Column(_talentGrid, "Phone", "手机号", 110);
-        Column(_talentGrid, "Volume", "带货销售额", MaximumBuyerPages);
+        Column(_talentGrid, "Volume", "带货销售额", 100);
         Column(_talentGrid, "Followers", "粉丝数", 80);
         Column(_talentGrid, "Status", "人工状态", 85);
         Column(_talentGrid, "Note", "备注", 140);
@@ -824,7 +824,7 @@ public sealed partial class MainForm : Form
         status.SizeChanged += (_, _) =>
         {
             // The wrap width never drops below Ui.Px(100).
-            var width = Math.Max(Px(MaximumBuyerPages), status.ClientSize.Width - Px(32));
+            var width = Math.Max(Px(100), status.ClientSize.Width - Px(32));
             _collectionSummary.MaximumSize = _collectionUploadStatus.MaximumSize = new Size(width, 0);
         };
         page.Controls.Add(status);
@@ -923,7 +923,7 @@ public sealed partial class MainForm : Form
             // Only continuous rounds hand the reader a filter.
             Func<BuyerItem, bool>? notDone = continuous is null ? null : candidate => !alreadyDone(candidate.DarenId);
             var square = await BuyerSquareReader.ReadAsync(
-                maximumPeople, 20, schedule?.PageLimit ?? MaximumBuyerPages,
+                maximumPeople, CollectPanel.BuyerPageSize, schedule?.PageLimit ?? MaximumBuyerPages,
                 (page, cancellation) =>
                 {
                     async Task<BuyerFetchResult> Slow()
@@ -986,7 +986,7 @@ public sealed partial class MainForm : Form
             // this range.
             var listExhausted = !square.Partial && pending.Count < maximumPeople;
             conclusion = "正在处理买手资料";
-            foreach (var buy in pending)
+            foreach (var buyer in pending)
             {
                 // Pauses between people: 1500 ms when contacts are queried, 300 ms otherwise.
                 if (attempted > 0) await Task.Delay(collectContacts ? 1500 : 300, _operationCancel.Token);
@@ -998,7 +998,7 @@ public sealed partial class MainForm : Form
                 ArkContactResult result;
                 if (collectContacts)
                 {
-                    result = await _collect.FetchArkContactAsync(buy.DarenId, _operationCancel.Token, 20000);
+                    result = await _collect.FetchArkContactAsync(buyer.DarenId, _operationCancel.Token, 20000);
                     _operationCancel.Token.ThrowIfCancellationRequested();
                     if (!HasSoftwareAccess) throw new OperationCanceledException();
                     Log("千帆采集", null, result.Success && (result.HasContact || result.CanContinueWithSquareDetails),
@@ -1020,7 +1020,7 @@ public sealed partial class MainForm : Form
                     if (result.CanContinueWithSquareDetails || !collectContacts)
                     {
                         _operationStatus.Text = $"{prefix}读取千帆独立详情 · 第 {attempted} 位";
-                        detail = await _collect.ReadBuyerDetailAsync(buy, _operationCancel.Token);
+                        detail = await _collect.ReadBuyerDetailAsync(buyer, _operationCancel.Token);
                         _operationCancel.Token.ThrowIfCancellationRequested();
                         if (!HasSoftwareAccess) throw new OperationCanceledException();
                     }
@@ -1028,7 +1028,7 @@ public sealed partial class MainForm : Form
                     {
                         // True means a new record (added). False means an existing one was
                         // updated.
-                        if (_talents!.SaveQianfanCollection(buy, result, DateTime.UtcNow, _operationCancel.Token,
+                        if (_talents!.SaveQianfanCollection(buyer, result, DateTime.UtcNow, _operationCancel.Token,
                             session.UserId, AccountClientVersion, detail)) added++; else updated++;
                         if (detail is not null) detailsSaved++;
                         else if (!result.HasContact) squareOnly++;
@@ -1065,8 +1065,8 @@ public sealed partial class MainForm : Form
                     // the round. Otherwise the person is skipped.
                     if (XhsContinuousPolicy.RoundEndFor(result.Error, result.Success, result.HasContact,
                         result.CanContinueWithSquareDetails, result.TelephoneAllowed, result.WechatAllowed, _collect.BuyerDetailStopReason,
-                        "千帆详情请求已达到平台频率限制，请稍后再采集。",
-                        "千帆商家会话已失效，请在千帆登录后再采集。") is { } classifiedEnd)
+                        CollectPanel.BuyerDetailRateLimit,
+                        CollectPanel.BuyerDetailSessionExpired) is { } classifiedEnd)
                     {
                         partialList = stoppedEarly = true;
                         conclusion = detailUnfinished;
@@ -1155,7 +1155,7 @@ public sealed partial class MainForm : Form
                 // A rate-limited round that still processed at least 5 people restarts the streak
                 // at 1. Any other end resets it to 0.
                 rateStreak = result.End == XhsRoundEnd.RateLimited
-                    ? result.Processed >= 5 ? 1 : rateStreak + 1 : 0;
+                    ? result.Processed >= XhsContinuousPolicy.RateLimitStreakResetProcessed ? 1 : rateStreak + 1 : 0;
                 // A failed round that processed anyone restarts the error streak at 1. Only empty
                 // failures accumulate.
                 errorStreak = result.End == XhsRoundEnd.Failed
@@ -1661,9 +1661,9 @@ public sealed partial class MainForm : Form
     {
         // A missing, unreadable or invalid stored schedule falls back to a disabled default with
         // 100 people.
-        try { _dailySchedule = JsonSerializer.Deserialize<DailyCollectionSchedule>(_settings?.Get(ScheduleKey) ?? "null") ?? new(false, 9, 0, MaximumBuyerPages, true, false, 20); }
-        catch { _dailySchedule = new(false, 9, 0, MaximumBuyerPages, true, false, 20); }
-        if (!_dailySchedule.IsValid) _dailySchedule = new(false, 9, 0, MaximumBuyerPages, true, false, 20);
+        try { _dailySchedule = JsonSerializer.Deserialize<DailyCollectionSchedule>(_settings?.Get(ScheduleKey) ?? "null") ?? new(false, 9, 0, 100, true, false, 20); }
+        catch { _dailySchedule = new(false, 9, 0, 100, true, false, 20); }
+        if (!_dailySchedule.IsValid) _dailySchedule = new(false, 9, 0, 100, true, false, 20);
         _scheduleButton = ActionButton("每日定时", (_, _) => EditDailySchedule());
         UpdateScheduleLabel();
         _scheduleTimer = new WinFormsTimer { Interval = 10000 };
@@ -1699,7 +1699,7 @@ public sealed partial class MainForm : Form
         var save = new Button { Text = "保存", AutoSize = true };
         save.Click += (_, _) =>
         {
-            var schedule = new DailyCollectionSchedule(enabled.Checked, (int)time.Value.Hour, (int)time.Value.Minute,
+            var schedule = new DailyCollectionSchedule(enabled.Checked, time.Value.Hour, time.Value.Minute,
                 (int)count.Value, low.Checked, server.Checked, (int)pages.Value);
             _settings!.Set(ScheduleKey, JsonSerializer.Serialize(schedule));
             _dailySchedule = schedule;
