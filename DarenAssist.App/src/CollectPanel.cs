@@ -18,7 +18,7 @@ public sealed class CollectPanel : UserControl
     readonly string _browserDirectory;
     readonly WebView2 _web;
     readonly Label _addr;
-    readonly Label _apiCount;
+    readonly Label _buyerSquareStatus;
     readonly NumericUpDown _peopleLimit;
     readonly Button _startCollect;
     readonly CheckBox _continuous;
@@ -561,12 +561,12 @@ public sealed class CollectPanel : UserControl
     }
     internal CollectPanel(string browserDirectory)
     {
-        Button CreateNavButton(string x) => new() { Text = x, AutoSize = true, Margin = new(0, 0, Ui.Px(6), 0) };
+        Button CreateNavButton(string text) => new() { Text = text, AutoSize = true, Margin = new(0, 0, Ui.Px(6), 0) };
         _browserDirectory = browserDirectory;
         _web = new() { Dock = DockStyle.Fill };
         _addr = new() { AutoSize = false, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft,
             ForeColor = Color.FromArgb(90, 90, 90), AutoEllipsis = true };
-        _apiCount = new() { Name = "buyerSquareStatus", AutoSize = true,
+        _buyerSquareStatus = new() { Name = "buyerSquareStatus", AutoSize = true,
             Padding = new(Ui.Px(8), Ui.Px(7), Ui.Px(8), 0), ForeColor = Ui.Muted,
             Text = "请登录千帆并打开买手广场" };
         // Ignored while continuous collection is checked, because the control is then disabled.
@@ -589,40 +589,39 @@ public sealed class CollectPanel : UserControl
             AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = true,
             Padding = new(Ui.Px(6), Ui.Px(4), 0, Ui.Px(4)),
             BackColor = Color.FromArgb(248, 249, 251) };
-        var b1 = CreateNavButton("登录千帆"); var b2 = CreateNavButton("千帆买手广场"); var b3 = CreateNavButton("←");
-        var b4 = CreateNavButton("→"); var b5 = CreateNavButton("刷新");
-        var bCollect = _startCollect;
-        bCollect.Font = new(bCollect.Font, FontStyle.Bold);
-        Ui.StyleButton(bCollect, true);
-        b1.Click += (_, _) => OpenBuyerList();
-        b2.Click += (_, _) => OpenBuyerList();
-        b3.Click += (_, _) => { if (_web.CoreWebView2?.CanGoBack == true) _web.CoreWebView2.GoBack(); };
-        b4.Click += (_, _) => { if (_web.CoreWebView2?.CanGoForward == true) _web.CoreWebView2.GoForward(); };
-        b5.Click += (_, _) => OpenBuyerList(reload: true);
-        bCollect.Click += async (_, _) =>
+        var login = CreateNavButton("登录千帆"); var square = CreateNavButton("千帆买手广场"); var back = CreateNavButton("←");
+        var forward = CreateNavButton("→"); var refresh = CreateNavButton("刷新");
+        _startCollect.Font = new(_startCollect.Font, FontStyle.Bold);
+        Ui.StyleButton(_startCollect, true);
+        login.Click += (_, _) => OpenBuyerList();
+        square.Click += (_, _) => OpenBuyerList();
+        back.Click += (_, _) => { if (_web.CoreWebView2?.CanGoBack == true) _web.CoreWebView2.GoBack(); };
+        forward.Click += (_, _) => { if (_web.CoreWebView2?.CanGoForward == true) _web.CoreWebView2.GoForward(); };
+        refresh.Click += (_, _) => OpenBuyerList(reload: true);
+        _startCollect.Click += async (_, _) =>
         {
             // Guards against a second start while one is running or the list is not ready.
             if (_isBusy || !HasReadyBuyerSquare) return;
             if (OnStartCollectAsync is null)
             {
-                _apiCount.Text = "采集流程尚未就绪";
+                _buyerSquareStatus.Text = "采集流程尚未就绪";
                 return;
             }
-            bCollect.Enabled = false;
+            _startCollect.Enabled = false;
             try { await OnStartCollectAsync(); }
-            catch { _apiCount.Text = "采集未完成，请查看操作日志"; }
-            finally { bCollect.Enabled = !_isBusy && HasReadyBuyerSquare; }
+            catch { _buyerSquareStatus.Text = "采集未完成，请查看操作日志"; }
+            finally { _startCollect.Enabled = !_isBusy && HasReadyBuyerSquare; }
         };
         var peopleLabel = new Label { Text = "采集人数上限", AutoSize = true,
             Padding = new(Ui.Px(5), Ui.Px(7), Ui.Px(3), 0) };
-        nav.Controls.AddRange(new Control[] { b1, b2, b3, b4, b5 });
+        nav.Controls.AddRange(new Control[] { login, square, back, forward, refresh });
         var actions = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true,
             AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = true,
             Padding = new(Ui.Px(10), Ui.Px(4), Ui.Px(10), Ui.Px(4)), BackColor = Ui.Surface };
         _continuous.CheckedChanged += (_, _) =>
             _peopleLimit.Enabled = !_isBusy && !_continuous.Checked;
         actions.Controls.AddRange(new Control[] { peopleLabel, _peopleLimit,
-            _continuous, _collectContacts, bCollect, _stopCollect, _apiCount });
+            _continuous, _collectContacts, _startCollect, _stopCollect, _buyerSquareStatus });
 
         var addrBar = new Panel { Dock = DockStyle.Top, Height = Ui.Px(22),
             Padding = new(Ui.Px(8), 0, Ui.Px(8), 0) };
@@ -750,8 +749,8 @@ public sealed class CollectPanel : UserControl
     {
         _pageRequestReady = status == "BUYER_READY";
         _startCollect.Enabled = !_isBusy && HasReadyBuyerSquare;
-        _apiCount.ForeColor = _pageRequestReady ? Color.FromArgb(22, 140, 60) : Ui.Muted;
-        _apiCount.Text = status switch
+        _buyerSquareStatus.ForeColor = _pageRequestReady ? Color.FromArgb(22, 140, 60) : Ui.Muted;
+        _buyerSquareStatus.Text = status switch
         {
             "BUYER_READY" => "已就绪，将采集当前广场筛选结果",
             "BUYER_LOADING" => "正在加载当前买手列表…",
@@ -864,9 +863,8 @@ public sealed class CollectPanel : UserControl
         // Every later buyer-page, contact and detail request is bound to this scope until it is
         // invalidated.
         _activeBuyerScope = captured.Scope;
-        DateTimeOffset capturedAt;
         // The timestamp is optional; an unparsable value becomes null.
-        DateTimeOffset? timestamp = DateTimeOffset.TryParse(captured.Timestamp, out capturedAt)
+        DateTimeOffset? timestamp = DateTimeOffset.TryParse(captured.Timestamp, out var capturedAt)
             ? capturedAt : null;
         return new RememberedBuyerRequest(captured.Url, captured.Method,
             !string.IsNullOrEmpty(captured.Body), captured.ContentType, timestamp, captured.Body);
@@ -989,8 +987,8 @@ public sealed class CollectPanel : UserControl
             try { body = await receipt.Task.WaitAsync(TimeSpan.FromMilliseconds(timeoutMs), cancellationToken); }
             catch (TimeoutException) { return (false, "", "timeout"); }
             catch (OperationCanceledException) { return (false, "", "cancelled"); }
-            if (body.StartsWith("__ERR__", StringComparison.Ordinal))
-                return (false, "", body["__ERR__".Length..]);
+            if (body.StartsWith(FetchReceiptBroker.ErrorMarker, StringComparison.Ordinal))
+                return (false, "", body[FetchReceiptBroker.ErrorMarker.Length..]);
             return (true, body, "");
         }
         catch (OperationCanceledException) { return (false, "", "cancelled"); }
@@ -1033,8 +1031,8 @@ public sealed class CollectPanel : UserControl
             }
             catch (TimeoutException) { return (false, "", "timeout"); }
             catch (OperationCanceledException) { return (false, "", "cancelled"); }
-            return response.StartsWith("__ERR__", StringComparison.Ordinal)
-                ? (false, "", response["__ERR__".Length..])
+            return response.StartsWith(FetchReceiptBroker.ErrorMarker, StringComparison.Ordinal)
+                ? (false, "", response[FetchReceiptBroker.ErrorMarker.Length..])
                 : (true, response, "");
         }
         catch (OperationCanceledException) { return (false, "", "cancelled"); }
@@ -1194,8 +1192,7 @@ public sealed class CollectPanel : UserControl
                     catch (Exception ex) when (ex is not OperationCanceledException) { }
                 }
                 // Stored as UTC in round-trip "O" format.
-                var capturedAt = DateTimeOffset.UtcNow;
-                return new(capturedAt.ToString("O"), final.CoreJson, final.FansJson, final.SalesJson);
+                return new(DateTimeOffset.UtcNow.ToString("O"), final.CoreJson, final.FansJson, final.SalesJson);
                 }
                 finally
                 {
