@@ -427,8 +427,8 @@ internal sealed class SoftwareAccountDialog : Form
         }
         var login = account.Text.Trim();
         // The login is trimmed but the password is sent exactly as typed.
-        var value = password.Text;
-        if (login.Length == 0 || value.Length == 0)
+        var typedPassword = password.Text;
+        if (login.Length == 0 || typedPassword.Length == 0)
         {
             RefreshControls("请填写手机号 / 邮箱和密码。");
             return;
@@ -447,7 +447,7 @@ internal sealed class SoftwareAccountDialog : Form
                 // This is set before the call so that, after a failed registration, SubmitAsync
                 // knows to fetch a new captcha.
                 submittedRegistration = true;
-                await host.RegisterAccountAsync(login, email.Text, value, captcha!.Token, captchaInput.Text, agreement.Checked, ct);
+                await host.RegisterAccountAsync(login, email.Text, typedPassword, captcha!.Token, captchaInput.Text, agreement.Checked, ct);
                 created = true;
                 // After the account is created, the dialog leaves register mode at once. A retry
                 // after a failed sign-in then only logs in and never registers the same account
@@ -459,7 +459,7 @@ internal sealed class SoftwareAccountDialog : Form
             }
             try
             {
-                await host.SignInAccountAsync(login, value, ct);
+                await host.SignInAccountAsync(login, typedPassword, ct);
                 password.Clear();
             }
             catch (Exception) when (created && !lifetime.IsCancellationRequested)
